@@ -1,0 +1,9 @@
+namespace EventsMigrator;
+
+/// <summary>
+/// This creates IVNWatcher instances.
+/// </summary>
+public interface IVNWatcherFactory
+{
+    IVNWatcher Build();
+}
