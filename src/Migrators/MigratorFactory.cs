@@ -26,7 +26,7 @@ public class MigratorFactory : IMigratorFactory
         // The subdirectory is named after the enum member, so renaming a member changes where that
         // kind's file is looked up and written. For example, SystemEvents maps to
         // "<destination>/SystemEvents".
-        var destinationDataDirPath = Path.Combine(destinationDirPath, Enum.GetName(eventType)!);
+        var destinationDataDirPath = Path.Combine(destinationDirPath, eventType.ToString());
         
         return eventType switch
         {

@@ -1,4 +1,3 @@
-using EventsMigrator.Migrators.Sqlite.Utils;
 using EventsMigrator.Utils;
 using System;
 using System.Collections.Generic;
@@ -66,6 +65,11 @@ namespace EventsMigrator.Migrators.Sqlite.Archive
         /// Тип линии событий
         /// </summary>
         public override EventType EventType => EventType.PlayerEvents;
+
+        /// <summary>
+        /// Player events are kept in the PrinoNix database.
+        /// </summary>
+        protected override string SourceDbName => "PrinoNix";
 
         /// <summary>
         /// Конструктор
