@@ -48,7 +48,7 @@ internal abstract class BaseSqliteMigrator : BaseMigrator
         _templatesDirPath = templatesDirPath;
     }
 
-    protected const string MigrationCompleteFlag = "0F14527F-B567-4582-9B75-7501A4EBC2F3";
+    internal const string MigrationCompleteFlag = "0F14527F-B567-4582-9B75-7501A4EBC2F3";
 
     protected static void InsertMessageText(
         IDbConnector targetConnector,
