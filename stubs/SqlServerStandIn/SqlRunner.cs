@@ -89,12 +89,13 @@ internal sealed class SqlRunner : IDisposable
     }
 
     /// <summary>
-    /// Runs the SQL, reading every result whole first, so that an error is sent before any row.
+    /// Runs the SQL and builds the whole reply before any of it is sent, so that an error of
+    /// SQLite or of a value's conversion goes back alone, as an ERROR token.
     /// </summary>
     private byte[] Execute(string sql, IReadOnlyList<KeyValuePair<string, object>> parameters, bool isRpc)
     {
-        var results = new List<Result>();
-        int recordsAffected;
+        var writer = new TokenWriter();
+        var innerDone = isRpc ? TokenWriter.DoneInProcToken : TokenWriter.DoneToken;
         try
         {
             using var command = _connection.CreateCommand();
@@ -105,32 +106,25 @@ internal sealed class SqlRunner : IDisposable
             }
 
             using var reader = command.ExecuteReader();
+            var hasResults = false;
             do
             {
                 if (reader.FieldCount > 0)
                 {
-                    results.Add(ReadResult(reader));
+                    var rowCount = WriteResult(writer, ReadResult(reader));
+                    writer.Done(innerDone, TokenWriter.DoneMore | TokenWriter.DoneCount, rowCount);
+                    hasResults = true;
                 }
             } while (reader.NextResult());
 
-            recordsAffected = reader.RecordsAffected;
+            if (!hasResults)
+            {
+                writer.Done(innerDone, TokenWriter.DoneMore | TokenWriter.DoneCount, Math.Max(reader.RecordsAffected, 0));
+            }
         }
-        catch (Exception e) when (e is SqliteException or FormatException or InvalidOperationException)
+        catch (Exception e)
         {
             return ErrorReply(e.Message, isRpc);
-        }
-
-        var writer = new TokenWriter();
-        var innerDone = isRpc ? TokenWriter.DoneInProcToken : TokenWriter.DoneToken;
-        foreach (var result in results)
-        {
-            WriteResult(writer, result);
-            writer.Done(innerDone, TokenWriter.DoneMore | TokenWriter.DoneCount, result.Rows.Count);
-        }
-
-        if (results.Count == 0)
-        {
-            writer.Done(innerDone, TokenWriter.DoneMore | TokenWriter.DoneCount, Math.Max(recordsAffected, 0));
         }
 
         return writer.Done(isRpc ? TokenWriter.DoneProcToken : TokenWriter.DoneToken, 0, 0).ToArray();
@@ -174,7 +168,10 @@ internal sealed class SqlRunner : IDisposable
         };
     }
 
-    private static void WriteResult(TokenWriter writer, Result result)
+    /// <summary>
+    /// Writes COLMETADATA and one ROW per row, and returns the row count.
+    /// </summary>
+    private static int WriteResult(TokenWriter writer, Result result)
     {
         writer.Byte(0x81).UShort((ushort)result.Names.Length);
         for (var i = 0; i < result.Names.Length; i++)
@@ -201,6 +198,8 @@ internal sealed class SqlRunner : IDisposable
                 WriteValue(writer, result.Kinds[i], row[i]);
             }
         }
+
+        return result.Rows.Count;
     }
 
     private static void WriteValue(TokenWriter writer, ColumnKind kind, object value)
