@@ -74,7 +74,9 @@ internal static class Program
     }
 
     /// <summary>
-    /// Ctrl+C, or VN starting, stops the migration; the successes are deployed all the same.
+    /// Ctrl+C, or VN starting, stops the migration. The files are deployed only when every migrator
+    /// succeeded, the same rule as the migration flag, so a run after a stop or a failure starts
+    /// again from the same files.
     /// </summary>
     private static async Task<IReadOnlyCollection<MigrationResult>> MigrateAndDeployAsync(
         string vnPath,
@@ -91,8 +93,10 @@ internal static class Program
         manager.ProgressChanged += Console.WriteLine;
 
         using var cts = new CancellationTokenSource();
-        void Stop()
+        TextResources? stopReason = null;
+        void Stop(TextResources reason)
         {
+            stopReason ??= reason;
             Console.WriteLine(TextResourcesHelper.GetString(TextResources.CancelMigrationProgressMessage));
             cts.Cancel();
         }
@@ -100,10 +104,10 @@ internal static class Program
         ConsoleCancelEventHandler onCancelKeyPress = (_, e) =>
         {
             e.Cancel = true;
-            Stop();
+            Stop(TextResources.MigrationStoppedByUser);
         };
         Console.CancelKeyPress += onCancelKeyPress;
-        watcher.DetectedVNIsRunning += Stop;
+        watcher.DetectedVNIsRunning += () => Stop(TextResources.VideoNetRunningException);
         watcher.StartWatching();
         Console.WriteLine($"{TextResourcesHelper.GetString(TextResources.StartButton)} ({TextResourcesHelper.GetString(TextResources.StopButton)}: Ctrl+C)");
 
@@ -117,14 +121,19 @@ internal static class Program
             Console.CancelKeyPress -= onCancelKeyPress;
         }
 
-        if (cts.IsCancellationRequested)
+        if (stopReason is { } reason)
         {
-            Console.WriteLine(TextResourcesHelper.GetString(TextResources.MigrationStoppedByUser));
+            Console.WriteLine(TextResourcesHelper.GetString(reason));
+        }
+
+        if (results.Any(result => result.Status != MigrationStatus.Success))
+        {
+            return results;
         }
 
         Console.WriteLine(TextResourcesHelper.GetString(TextResources.FileDeploymentProgressMessage));
         var deployerFactory = new DeployerFactory();
-        foreach (var result in results.Where(result => result.Status == MigrationStatus.Success))
+        foreach (var result in results)
         {
             await deployerFactory.Build(result.Migrator.DestinationDirPath).DeployAsync(result.TempDbFilePath!);
         }

@@ -72,7 +72,7 @@ public class ProgramTests : IDisposable
     }
 
     [Fact]
-    public async Task ProgramDeploysAllFourFilesThenRefusesASecondRunAndAWrongPassword()
+    public async Task ProgramDeploysNothingWhenAMigratorFailsThenAllFourFilesThenRefusesASecondRunAndAWrongPassword()
     {
         using var source = new SourceServer();
         source.AddEvent("VNEvent", "8D5144C7-8329-429D-A001-18D624215100", source.AddText("Core started"));
@@ -80,11 +80,19 @@ public class ProgramTests : IDisposable
         Directory.CreateDirectory(source.VNDirPath);
         File.WriteAllText(Path.Combine(source.VNDirPath, ConfigReader.SettingsFileName),
             $"Data Source={parameters.DbName};User ID={parameters.Username};Password={parameters.Password}");
+        source.Execute("PrinoNix", "ALTER TABLE [Event] RENAME TO [HiddenEvent]");
 
         var (exitCode, output) = await RunProgram(source.VNDirPath);
 
+        Assert.Equal(1, exitCode);
+        Assert.Empty(Directory.EnumerateFiles(source.VNDirPath, "*.dbs", SearchOption.AllDirectories));
+
+        source.Execute("PrinoNix", "ALTER TABLE [HiddenEvent] RENAME TO [Event]");
+        (exitCode, output) = await RunProgram(source.VNDirPath);
+
         Assert.Equal(0, exitCode);
         Assert.All(Enum.GetValues<EventType>(), t => Assert.True(File.Exists(Path.Combine(source.VNDirPath, $"{t}", $"{t}.dbs"))));
+        Assert.Single(SourceServer.Rows(Path.Combine(source.VNDirPath, "SystemEvents", "SystemEvents.dbs"), "SELECT * FROM [Event]"));
         var success = $": {TextResourcesHelper.GetString(TextResources.SuccessMigrationResult)}";
         Assert.Equal(4, output.Split(Environment.NewLine).Count(line => line.EndsWith(success)));
 
