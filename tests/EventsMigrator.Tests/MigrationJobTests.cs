@@ -41,7 +41,7 @@ public class MigrationJobTests
         source.AddEvent("VNEvent", GrantedPassage, granted, anna, annaKey, division, position);
         source.AddEvent("VNEvent", GrantedPassage, granted, anna, annaKey);
         source.AddEvent("VNEvent", DeniedPassage, source.AddText("Access denied (x)"), boris, borisKey);
-        source.AddEvent("VNEvent", Passage, source.AddText("Passage (0.3)"), NewId(), NewId());
+        source.AddEvent("VNEvent", Passage, source.AddText("Passage (0.3)"), null, NewId());
 
         var db = Succeeded(Assert.Single(source.Migrate(EventType.ACSEvents)));
 
@@ -51,7 +51,7 @@ public class MigrationJobTests
             FROM [Event] e JOIN [Person] p ON p.[ID] = e.[PersonId] JOIN [Key] k ON k.[ID] = e.[KeyId]
             JOIN [Car] c ON c.[ID] = e.[CarId] JOIN [AcsDbInfo] a ON a.[ID] = e.[AcsDbInfoId] ORDER BY e.rowid");
         Assert.Equal(
-            [["Ivanova", "0001", 0.15], ["Ivanova", "0001", null], ["Petrov", "0002", null], ["", "", null]],
+            [["Ivanova", "0001", 0.15], ["Ivanova", "0001", 0.15], ["Petrov", "0002", null], ["", "", null]],
             events.Select(e => e[..3]));
         Assert.All(events, e => Assert.Equal((Guid.Empty.ToString().ToUpperInvariant(), "MigratedDb", 1L), (e[3], e[4], e[5])));
         Assert.Equal(6, Rows(db, "SELECT * FROM [MessageText]").Count);

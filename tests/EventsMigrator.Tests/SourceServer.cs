@@ -72,9 +72,12 @@ internal sealed class SourceServer : IDisposable
         return textId;
     }
 
+    /// <summary>
+    /// An event without a person has neither a sub-subject id nor a sub-subject type.
+    /// </summary>
     public void AddEvent(string dbName, string messageTypeId, string textId, string? personId = null, string? keyId = null, string? divisionId = null, string? positionId = null) =>
-        Execute(dbName, "INSERT INTO [Event] VALUES ('2026-01-02 03:04:05', @p0, @p0, 'Door 1', @p1, @p0, @p2, @p3, @p0, @p0, 'admin', @p4, @p5, @p6)",
-            NewId(), messageTypeId, textId, personId, divisionId, keyId, positionId);
+        Execute(dbName, "INSERT INTO [Event] VALUES ('2026-01-02 03:04:05', @p0, @p0, 'Door 1', @p1, @p0, @p2, @p3, @p7, @p0, 'admin', @p4, @p5, @p6)",
+            NewId(), messageTypeId, textId, personId, divisionId, keyId, positionId, personId is null ? null : NewId());
 
     /// <summary>
     /// Builds the migrators and the manager as the program does, into a fresh temp folder.

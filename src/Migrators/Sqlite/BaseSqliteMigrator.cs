@@ -440,9 +440,10 @@ internal abstract class BaseSqliteMigrator : BaseMigrator
                 RaiseMigrationProgressChanged(new Progress(count, totalCount, message));
             }
                 
-            // A skipped entry does not advance count, so progress can stay below totalCount.
+            // A skipped entry advances count too, so the same progress is not reported again.
             if (!personCache.TryGetValue(personId, out var dbId))
             {
+                count++;
                 continue;
             }
             

@@ -247,10 +247,10 @@ internal class ACSEventsMigrator : BaseSqliteMigrator
             var messageTypeId = eventsReader.GetGuid(4);
             var messageCategoryId = eventsReader.GetGuid(5);
             var messageTextId = eventsReader.GetGuid(6);
-            // Only columns 7, 11, 12 and 13 are read as nullable and fall back to Guid.Empty. The
-            // other columns are read without a null fallback.
+            // Only columns 7, 8, 11, 12 and 13 are read as nullable and fall back to Guid.Empty.
+            // The other columns are read without a null fallback.
             var subSubjectId = eventsReader.GetGuidOrEmpty(7);
-            var subSubjectTypeId = eventsReader.GetGuid(8);
+            var subSubjectTypeId = eventsReader.GetGuidOrEmpty(8);
             var userId = eventsReader.GetGuid(9);
             var userName = eventsReader.GetString(10);
             var divisionId = eventsReader.GetGuidOrEmpty(11);
@@ -313,6 +313,9 @@ internal class ACSEventsMigrator : BaseSqliteMigrator
         var processedEventsCount = 0;
         // Each message text ID is copied only once per run, however many events share it.
         var messageTextIdsSaved = new HashSet<Guid>();
+        // The English text of each message text ID, kept so that every event sharing it gets its
+        // breathalyzer value.
+        var englishMessageTexts = new Dictionary<Guid, string>();
         IDbTransaction? transaction = null;
         foreach (var sourceEvent in sourceEvents)
         {
@@ -331,9 +334,9 @@ internal class ACSEventsMigrator : BaseSqliteMigrator
 
             AlcotestersValue? alcotestersValue = null;
 
-            // The breathalyzer value is parsed only from the English text, and only on the first
-            // event that carries this message text ID. Later events with the same text ID get no
-            // value here.
+            // The breathalyzer value is parsed only from the English text. The texts are read on
+            // the first event that carries this message text ID, and the English one is kept for
+            // the later events with the same text ID.
             if (!messageTextIdsSaved.Contains(sourceEvent.MessageTextId))
             {
                 var localizedMessages = GetLocalizedMessages(sourceConnector, sourceEvent.MessageTextId, ct);
@@ -341,11 +344,16 @@ internal class ACSEventsMigrator : BaseSqliteMigrator
                 {
                     if (localizedMessage.Locale == "en")
                     {
-                        alcotestersValue = GetAlcotestersValue(sourceEvent.MessageTypeId, localizedMessage.Text);
+                        englishMessageTexts[sourceEvent.MessageTextId] = localizedMessage.Text;
                     }
                     InsertMessageText(targetConnector, sourceEvent.MessageTextId, localizedMessage, currentTicks, transaction, ct);
                 }
                 messageTextIdsSaved.Add(sourceEvent.MessageTextId);
+            }
+
+            if (englishMessageTexts.TryGetValue(sourceEvent.MessageTextId, out var englishMessageText))
+            {
+                alcotestersValue = GetAlcotestersValue(sourceEvent.MessageTypeId, englishMessageText);
             }
 
             // A key or person that is not in the cache, including Guid.Empty, falls back to the

@@ -164,7 +164,7 @@ namespace EventsMigrator.Migrators.Sqlite.Archive
                 // These columns go through GetGuidOrEmpty, while the others are read directly and
                 // must not be NULL in the source.
                 var subSubjectId = reader.GetGuidOrEmpty(7);
-                var subSubjectTypeId = reader.GetGuid(8);
+                var subSubjectTypeId = reader.GetGuidOrEmpty(8);
                 var userId = reader.GetGuid(9);
                 var userName = reader.GetString(10);
                 var divisionId = reader.GetGuidOrEmpty(11);
