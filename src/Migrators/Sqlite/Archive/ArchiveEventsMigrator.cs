@@ -106,7 +106,7 @@ namespace EventsMigrator.Migrators.Sqlite.Archive
             catch (Exception ex)
             {
                 return MigrationResult.CreateFailure(
-                    this, $"{TextResourcesHelper.GetString(TextResources.MigrationError)}: {ex.ToString()}");
+                    this, $"{TextResourcesHelper.GetString(TextResources.MigrationError)}: {ex}");
             }
 
             // On success the result points at the temporary database file that has just been
@@ -173,11 +173,10 @@ namespace EventsMigrator.Migrators.Sqlite.Archive
 
                 // The trailing id and name pairs are not selected by this query and are filled
                 // with empty values.
-                var prinoNix = new Event(dateTime, subjectId, subjectTypeId, subjectName,
+                yield return new Event(dateTime, subjectId, subjectTypeId, subjectName,
                     messageTypeId, messageCategoryId, messageTextId, subSubjectId, subSubjectTypeId,
                     userId, userName, divisionId, keyId, positionId,
                     Guid.Empty, string.Empty, Guid.Empty, string.Empty, Guid.Empty, string.Empty);
-                yield return prinoNix;
             }
         }
 
@@ -193,7 +192,7 @@ namespace EventsMigrator.Migrators.Sqlite.Archive
         {
             // GetEvents is lazy, so its query only runs when the foreach below starts.
             // GetEventsCount therefore executes first, even though it is written second.
-            var messages = GetEvents(sourceConnector, ct);
+            var archiveEvents = GetEvents(sourceConnector, ct);
             var totalEvents = GetEventsCount(sourceConnector, ct);
             var eventsTransferred = 0;
             // Tracks text ids already copied, across all batches, so each localized text set is
@@ -202,7 +201,7 @@ namespace EventsMigrator.Migrators.Sqlite.Archive
             // Opened lazily, so an empty source never starts a transaction.
             IDbTransaction? transaction = null;
 
-            foreach (var message in messages)
+            foreach (var archiveEvent in archiveEvents)
             {
                 if (transaction == null)
                 {
@@ -211,15 +210,15 @@ namespace EventsMigrator.Migrators.Sqlite.Archive
 
                 // Texts are written in the same transaction as the event that first references
                 // them.
-                if (!insertedTextIds.Contains(message.MessageTextId))
+                if (!insertedTextIds.Contains(archiveEvent.MessageTextId))
                 {
-                    foreach (var mes in GetLocalizedMessages(sourceConnector, message.MessageTextId, ct))
+                    foreach (var localizedMessage in GetLocalizedMessages(sourceConnector, archiveEvent.MessageTextId, ct))
                     {
-                        InsertMessageText(targetConnector, message.MessageTextId, mes, currentTicks, transaction, ct);
+                        InsertMessageText(targetConnector, archiveEvent.MessageTextId, localizedMessage, currentTicks, transaction, ct);
                     }
-                    insertedTextIds.Add(message.MessageTextId);
+                    insertedTextIds.Add(archiveEvent.MessageTextId);
                 }
-                InsertEvent(targetConnector, message, transaction, ct);
+                InsertEvent(targetConnector, archiveEvent, transaction, ct);
 
                 eventsTransferred++;
                 // Every 500 events the progress is reported and the batch is committed. For
@@ -254,7 +253,7 @@ namespace EventsMigrator.Migrators.Sqlite.Archive
         /// <summary>
         /// Вставляет событие в целевую БД
         /// </summary>
-        private static void InsertEvent(IDbConnector targetConnector, Event prinoNix,
+        private static void InsertEvent(IDbConnector targetConnector, Event archiveEvent,
             IDbTransaction transaction, CancellationToken ct)
         {
             // Only these seven columns are written to the target Event table. The sub-subject,
@@ -280,13 +279,13 @@ namespace EventsMigrator.Migrators.Sqlite.Archive
 
             // The event time is stored as UTC ticks, and every id is written in uppercase form.
             var command = targetConnector.CreateCommand(sqlCommand)
-                .AddParameter(ArchiveTables.Event.EventTimeInt64, prinoNix.DateTime.ToUniversalTime().Ticks)
-                .AddParameter(ArchiveTables.Event.SubjectId, prinoNix.SubjectId.ToUpper())
-                .AddParameter(ArchiveTables.Event.SubjectTypeId, prinoNix.SubjectTypeId.ToUpper())
-                .AddParameter(ArchiveTables.Event.SubjectName, prinoNix.SubjectName)
-                .AddParameter(ArchiveTables.Event.MessageTypeId, prinoNix.MessageTypeId.ToUpper())
-                .AddParameter(ArchiveTables.Event.MessageCategoryId, prinoNix.MessageCategoryId.ToUpper())
-                .AddParameter(ArchiveTables.Event.MessageTextId, prinoNix.MessageTextId.ToUpper());
+                .AddParameter(ArchiveTables.Event.EventTimeInt64, archiveEvent.DateTime.ToUniversalTime().Ticks)
+                .AddParameter(ArchiveTables.Event.SubjectId, archiveEvent.SubjectId.ToUpper())
+                .AddParameter(ArchiveTables.Event.SubjectTypeId, archiveEvent.SubjectTypeId.ToUpper())
+                .AddParameter(ArchiveTables.Event.SubjectName, archiveEvent.SubjectName)
+                .AddParameter(ArchiveTables.Event.MessageTypeId, archiveEvent.MessageTypeId.ToUpper())
+                .AddParameter(ArchiveTables.Event.MessageCategoryId, archiveEvent.MessageCategoryId.ToUpper())
+                .AddParameter(ArchiveTables.Event.MessageTextId, archiveEvent.MessageTextId.ToUpper());
 
             // Runs inside the current batch transaction, so a failure before the commit loses the
             // whole uncommitted batch.
