@@ -406,7 +406,7 @@ internal abstract class BaseSqliteMigrator : BaseMigrator
             .AddParameter("IsGuest", 0)
             .ExecuteNonQuery(ct, null, -1);
         
-        return GetIdByGuid(targetConnector, "Key", "KeyId", keyGuid, ct);
+        return GetIdByGuid(targetConnector, SQLiteTables.Key.TableName, SQLiteTables.Key.KeyId, keyGuid, ct);
     }
     
     /// <summary>

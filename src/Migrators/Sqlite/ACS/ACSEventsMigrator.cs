@@ -463,9 +463,8 @@ internal class ACSEventsMigrator : BaseSqliteMigrator
                 ({string.Join(", ", columns)}) 
                 VALUES 
                 ({string.Join(", ", parameters)})";
-        var command = targetConnector.CreateCommand(commandText);
         var sqliteCommand =
-                command
+                targetConnector.CreateCommand(commandText)
                 .AddParameter(ACSTables.Event.EventTimeInt64, vnEvent.DateTime.ToUniversalTime().Ticks)
                 .AddParameter(ACSTables.Event.SubjectId, vnEvent.SubjectId.ToUpper())
                 .AddParameter(ACSTables.Event.SubjectTypeId, vnEvent.SubjectTypeId.ToUpper())
@@ -510,17 +509,17 @@ internal class ACSEventsMigrator : BaseSqliteMigrator
             return null;
         }
 
-        var alcotestersValueOpenIxd = messageText.IndexOf(AlcotestersValueOpenChar) + 1;
-        var alcotestersValueCloseIxd = messageText.IndexOf(AlcotestersValueCloseChar);
+        var alcotestersValueOpenIndex = messageText.IndexOf(AlcotestersValueOpenChar) + 1;
+        var alcotestersValueCloseIndex = messageText.IndexOf(AlcotestersValueCloseChar);
 
         // When ')' is missing (-1) or comes before the opening bracket, the range check fails and
         // no value is returned.
-        if (alcotestersValueOpenIxd < 0 || alcotestersValueOpenIxd >= alcotestersValueCloseIxd)
+        if (alcotestersValueOpenIndex < 0 || alcotestersValueOpenIndex >= alcotestersValueCloseIndex)
         {
             return null;
         }
 
-        var alcotestersValueString = messageText[alcotestersValueOpenIxd..alcotestersValueCloseIxd];
+        var alcotestersValueString = messageText[alcotestersValueOpenIndex..alcotestersValueCloseIndex];
         // NumberStyles.Any accepts forms such as "0.15", " 0.15 " or "1,000.5". Text that does not
         // parse gives no value rather than an error.
         if (!double.TryParse(alcotestersValueString, NumberStyles.Any, CultureInfo.InvariantCulture, out var alcotestersValueFactor))

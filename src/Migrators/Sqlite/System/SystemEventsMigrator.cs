@@ -87,7 +87,7 @@ internal class SystemEventsMigrator : BaseSqliteMigrator
 			// while a long result set is streaming.
 			ct.ThrowIfCancellationRequested();
 
-			var currentDateTime = reader.GetDateTime(0);
+			var dateTime = reader.GetDateTime(0);
 			var subjectId = reader.GetGuid(1);
 			var subjectTypeId = reader.GetGuid(2);
 			var subjectName = reader.GetString(3);
@@ -102,7 +102,7 @@ internal class SystemEventsMigrator : BaseSqliteMigrator
 			var userName = reader.GetString(9);
 
 			// The fields this query does not select are filled with Guid.Empty or string.Empty.
-			var vnEvent = new Event(currentDateTime, 
+			yield return new Event(dateTime, 
 				subjectId,
 				subjectTypeId,
 				subjectName,
@@ -122,8 +122,6 @@ internal class SystemEventsMigrator : BaseSqliteMigrator
 				string.Empty,
 				Guid.Empty,
 				string.Empty);
-
-			yield return vnEvent;
 		}
 	}
 
