@@ -19,7 +19,7 @@ internal abstract class BaseSqliteMigrator : BaseMigrator
     
     private readonly string _destinationDirPath;
     private readonly string _templatesDirPath;
-    protected readonly string _tempDirDbPath;
+    protected readonly string _tempDbDirPath;
     
     /// <summary>
     /// Source employees and access keys are read once per migrator instance and reused on later
@@ -31,7 +31,7 @@ internal abstract class BaseSqliteMigrator : BaseMigrator
     /// For example, a DbName of "ACSEvents" gives "ACSEvents.dbs".
     /// </summary>
     protected string DbFileName => Path.ChangeExtension(DbName, ".dbs");
-    protected string TempDbFilePath => Path.Combine(_tempDirDbPath, DbFileName);
+    protected string TempDbFilePath => Path.Combine(_tempDbDirPath, DbFileName);
     public override string DestinationDirPath => _destinationDirPath;
     
     protected BaseSqliteMigrator(
@@ -44,7 +44,7 @@ internal abstract class BaseSqliteMigrator : BaseMigrator
         : base(eventGuids, connectorFactory)
     {
         _destinationDirPath = destinationDirPath;
-        _tempDirDbPath = tempDbDirPath;
+        _tempDbDirPath = tempDbDirPath;
         _templatesDirPath = templatesDirPath;
     }
 
